@@ -1,6 +1,10 @@
 using System;
 using UnityEngine;
 
+public enum TrackingMode { DISABLED, ROTATION, ROTATION_POSITION }
+
+public enum DebugMode { DISABLED, ENABLED, ENABLED_WITH_CAMERA }
+
 public abstract class BaseConfigPlayer : MonoBehaviour
 {
     /// <summary>

@@ -1,6 +1,10 @@
 using System;
 using UnityEngine;
 
+public enum ProjectionShape { PLANE, CYLINDER }
+
+public enum WaveShape { SQUARE, TRIANGLE, SINE, INVERSE_SINE }
+
 public class BaseMediaStimConfig
 {
     public string url;

@@ -1,17 +1,17 @@
 using UnityEngine;
 
-public class AppConfig
-{
-    public string wsUrl = "ws://127.0.0.1:5000";
-    public uint statusUpdateMS = 100;
-    public bool streamEnabled = true;
-
-    public string appId;
-    public int streamFramerate;
-}
-
 public class ConfigApp : MonoBehaviour
 {
+    public class AppConfig
+    {
+        public string wsUrl = "ws://127.0.0.1:5000";
+        public uint statusUpdateMS = 100;
+        public bool streamEnabled = true;
+
+        public string appId;
+        public int streamFramerate;
+    }
+
     public static RemoteControl remoteControl = null;
     public static AppConfig config = new AppConfig();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.Reflection;
 
 internal class MsgParser
 {
@@ -23,6 +24,33 @@ internal class MsgParser
             { typeof(UnityEngine.Color), new GenericType(3, (byte[] arr, int offset) => new UnityEngine.Color(arr[offset] / 255f, arr[offset + 1] / 255f, arr[offset + 2] / 255f)) },
             { typeof(string), new StringType() },
         };
+    }
+
+    /// <summary>
+    /// Fills every public instance field of a new object of the given type, base class fields
+    /// first and each class's fields in declaration order.
+    /// </summary>
+    public static object ByteArrayToObj(byte[] arr, int offset, Type type)
+    {
+        object obj = Activator.CreateInstance(type);
+        List<Type> hierarchy = new List<Type>();
+
+        for (Type t = type; t != typeof(object); t = t.BaseType)
+            hierarchy.Insert(0, t);
+
+        foreach (Type t in hierarchy)
+        {
+            foreach (FieldInfo field in t.GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            {
+                ParserType parser = GetParserType(field.FieldType);
+                // Size is read first, because parsing reverses number bytes in place.
+                int size = parser.GetSize(arr, offset);
+                field.SetValue(obj, parser.ToObj(arr, offset));
+                offset += size;
+            }
+        }
+
+        return obj;
     }
 
     /// <summary>

@@ -11,6 +11,12 @@ using System.Threading.Tasks;
 
 using AppConfig = ConfigApp.AppConfig;
 
+public enum Command {
+    RUN, STOP, RESET, SKIP_NEXT, SKIP_PREV, LOOP_ENABLE, LOOP_DISABLE, RECENTER, SET_CONFIG, CONTROL_CONNECTED
+}
+
+public enum AppMessage { STATUS, FINISHED, PAUSED }
+
 /// <summary>
 /// Bridges the server link and the active scene: the first message received is the app id reply,
 /// every later message is a command whose first byte picks an entry in commandActions.

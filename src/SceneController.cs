@@ -2,6 +2,8 @@ using System;
 using UnityEngine;
 using AppConfig = ConfigApp.AppConfig;
 
+public enum StimState { NONE, RUNNING, STOPPED }
+
 public abstract class SceneController : MonoBehaviour {
     public static SceneController active = null;
     /// <summary>

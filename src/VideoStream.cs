@@ -31,7 +31,7 @@ public class VideoStream : MonoBehaviour {
 
     // https://forum.unity.com/threads/asyncgpureadback-in-coroutine-of-dxr-mrtk-scene.916582/
     private IEnumerator CaptureLoop() {
-        frameSender = new FrameSender(renderTexture);
+        frameSender = new LimitFramerateSender(new FrameSender(renderTexture), Framerate);
         while (true) {
             yield return new WaitForEndOfFrame();
             // Readback completes a few frames later, so several requests can be in flight and
