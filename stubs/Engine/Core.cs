@@ -312,7 +312,7 @@ namespace UnityEngine
                 }
             }
             foreach (Component component in current)
-                if (Live(component))
+                if (component.started && Live(component))
                     Call(component, "Update");
 
             foreach (Coroutine coroutine in coroutines.ToArray())
@@ -373,7 +373,10 @@ namespace StandIn
         /// <summary>One frame, with delta seconds added to Time.time.</summary>
         public static void Step(float delta) => Engine.Step(delta);
 
-        /// <summary>Runs frames paced to Application.targetFrameRate until Ctrl+C, then quits.</summary>
+        /// <summary>
+        /// Runs frames paced to Application.targetFrameRate until Ctrl+C, then quits and ends the
+        /// process as the player does, whatever threads are still running.
+        /// </summary>
         public static void Run()
         {
             bool quit = false;
@@ -395,6 +398,7 @@ namespace StandIn
                     Thread.Sleep(TimeSpan.FromSeconds(wait));
             }
             Quit();
+            Environment.Exit(0);
         }
 
         public static void Quit()

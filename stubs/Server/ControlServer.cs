@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
@@ -33,12 +34,15 @@ public class ControlServer
     public static void Main(string[] args)
     {
         ControlServer server = new ControlServer(args);
-        server.web.Start();
-        Console.WriteLine("Control server on " + string.Join(", ", server.web.Urls) + "; type commands here");
-        string line;
-        while ((line = Console.ReadLine()) != null)
-            server.Command(line);
-        server.web.WaitForShutdown();
+        server.web.Lifetime.ApplicationStarted.Register(() =>
+            Console.WriteLine("Control server on " + string.Join(", ", server.web.Urls) + "; type commands here"));
+        new Thread(() =>
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null)
+                server.Command(line);
+        }) { IsBackground = true }.Start();
+        server.web.Run();
     }
 
     /// <summary>Takes --urls (default http://127.0.0.1:5000) and --files (default the working folder).</summary>
@@ -49,6 +53,7 @@ public class ControlServer
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
         builder.Logging.ClearProviders();
+        builder.WebHost.UseShutdownTimeout(TimeSpan.FromSeconds(1));
         web = builder.Build();
         if (builder.Configuration["urls"] == null)
             web.Urls.Add("http://127.0.0.1:5000");
