@@ -220,6 +220,15 @@ public class JobTests
             Assert.True(driver.enabled);
             Assert.Equal(TrackedPoseDriver.TrackingType.RotationAndPosition, driver.trackingType);
             AppFixture.Until(() => Regex.IsMatch(Log.Since(mark), @"FPS: \d+"));
+
+            player.SetTrackingMode(TrackingMode.DISABLED);
+            player.SetDebugMode(DebugMode.ENABLED_WITH_CAMERA);
+            Assert.False(player.GetComponent<DebugCamera>().enabled);
+            Assert.False(driver.enabled);
+            player.SetTrackingMode(TrackingMode.ROTATION);
+            Assert.Equal(TrackedPoseDriver.TrackingType.RotationOnly, driver.trackingType);
+            player.SetDebugMode(DebugMode.DISABLED);
+            Assert.False(player.fpsCounter.activeSelf);
         }
         finally
         {

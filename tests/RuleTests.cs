@@ -187,18 +187,7 @@ public class RuleTests
     public void ImageSkipsMoveFiveSecondsAndFinishPastTheDuration()
     {
         app.Configure(1, typeof(ImageStim), "{\"duration\":12}");
-        Scene.Run();
-        Scene.SkipNext();
-        AppFixture.Near(5 / 12f, Scene.GetStatus());
-        Scene.SkipPrev();
-        Scene.SkipPrev();
-        AppFixture.Near(0, Scene.GetStatus());
-        Scene.SkipNext();
-        Scene.SkipNext();
-        AppFixture.Near(10 / 12f, Scene.GetStatus());
-        int mark = Log.Mark;
-        Scene.SkipNext();
-        AppFixture.Until(() => Log.Since(mark).Contains("App #1: FINISHED"));
+        SkipsOf12sMoveFiveSecondsAndFinishWithinFiveOfTheEnd();
     }
 
     [Fact]
@@ -206,6 +195,11 @@ public class RuleTests
     {
         app.Configure(2, typeof(VideoStim), "{\"url\":\"/v.mp4\",\"playbackSpeed\":1}");
         AppFixture.Until(() => JobTests.StimMaterial.GetTexture("_MainTex") is RenderTexture);
+        SkipsOf12sMoveFiveSecondsAndFinishWithinFiveOfTheEnd();
+    }
+
+    private static void SkipsOf12sMoveFiveSecondsAndFinishWithinFiveOfTheEnd()
+    {
         Scene.Run();
         Scene.SkipNext();
         AppFixture.Near(5 / 12f, Scene.GetStatus());

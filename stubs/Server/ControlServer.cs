@@ -71,7 +71,8 @@ public class ControlServer
         web.UseStaticFiles(new StaticFileOptions
         {
             FileProvider = new PhysicalFileProvider(Path.GetFullPath(builder.Configuration["files"] ?? ".")),
-            ServeUnknownFileTypes = true
+            ServeUnknownFileTypes = true,
+            DefaultContentType = "application/octet-stream"
         });
         ((IApplicationBuilder)web).Run(context =>
         {
