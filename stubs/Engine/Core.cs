@@ -76,7 +76,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal bool awake, started, destroyed;
+        internal bool awake, hasStarted, destroyed;
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
@@ -305,14 +305,14 @@ namespace UnityEngine
             Component[] current = components.ToArray();
             foreach (Component component in current)
             {
-                if (!component.started && Live(component))
+                if (!component.hasStarted && Live(component))
                 {
-                    component.started = true;
+                    component.hasStarted = true;
                     Call(component, "Start");
                 }
             }
             foreach (Component component in current)
-                if (component.started && Live(component))
+                if (component.hasStarted && Live(component))
                     Call(component, "Update");
 
             foreach (Coroutine coroutine in coroutines.ToArray())
