@@ -51,7 +51,8 @@ public sealed class AppFixture
         Stopwatch clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out; log:\n" + Log.Text[^Math.Min(Log.Text.Length, 3000)..]);
+            if (clock.Elapsed.TotalSeconds >= seconds)
+                Assert.Fail("timed out; log:\n" + Log.Text[^Math.Min(Log.Text.Length, 3000)..]);
             Host.Step(delta);
             Thread.Sleep(2);
         }

@@ -182,18 +182,20 @@ namespace UnityEngine
         internal static string sceneToLoad;
         internal static int frame;
 
+        /// <summary>The life-cycle method of each type and name, found once; null where it has none.</summary>
+        private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+
         internal static void Call(Component component, string method)
         {
-            for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
+            if (!methods.TryGetValue((component.GetType(), method), out MethodInfo info))
             {
-                MethodInfo info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public |
-                    BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-                if (info != null)
-                {
-                    Guard(() => info.Invoke(component, null));
-                    return;
-                }
+                for (Type type = component.GetType(); type != typeof(Component) && info == null; type = type.BaseType)
+                    info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public |
+                        BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
+                methods[(component.GetType(), method)] = info;
             }
+            if (info != null)
+                Guard(() => info.Invoke(component, null));
         }
 
         internal static void Guard(Action action)

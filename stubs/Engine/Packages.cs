@@ -3,7 +3,6 @@
 // text goes to the console, input reads zero, and videos are probed with ffprobe for their size
 // and length and then timed, not decoded.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
@@ -49,10 +48,8 @@ namespace UnityEngine.InputSystem
 
     public class InputActionAsset
     {
-        private readonly Dictionary<string, InputAction> actions = new Dictionary<string, InputAction>();
-
-        public InputAction this[string actionNameOrId] =>
-            actions.TryGetValue(actionNameOrId, out InputAction action) ? action : actions[actionNameOrId] = new InputAction();
+        /// <summary>Every action reads the same with no device, so each lookup can give a new one.</summary>
+        public InputAction this[string actionNameOrId] => new InputAction();
     }
 
     public class PlayerInput : Behaviour
