@@ -126,8 +126,11 @@ public class RemoteControl {
 
         if (config.streamEnabled) {  // create stream websockets
             // Deferred to the main thread's next update rather than opened inside the receive
-            // callback.
+            // callback. The stream socket of an earlier connection is closed first.
             UpdateSyncer.AddSingleUpdate(() => {
+                if (wsStream != null) {
+                    wsStream.Close();
+                }
                 wsStream = WS.Connect(config.wsUrl + "?id=" + config.appId + "&stream");
             });
         }
@@ -160,9 +163,12 @@ public class RemoteControl {
     }
 
     private void ControlConnected() {
-        // Each CONTROL_CONNECTED starts a new interval, and only the latest is kept in
-        // statusInterval for WSClosed to cancel. The timer runs on a worker thread, so the status
-        // read and send are moved to the main thread.
+        // Each CONTROL_CONNECTED starts a new interval and cancels the one before, so only one runs
+        // for WSClosed to cancel. The timer runs on a worker thread, so the status read and send
+        // are moved to the main thread.
+        if (statusInterval != null) {
+            statusInterval.Cancel();
+        }
         statusInterval = Utils.Interval(config.statusUpdateMS, () => {
             UpdateSyncer.AddSingleUpdate(() => SendStatus(SceneController.active.GetStatus()));
         });
@@ -399,8 +405,12 @@ public class WS_CS : WS {
     /// most once.
     /// </summary>
     public override async void Close() {
-        if (!closeStarted) {
+        bool wasStarted;
+        lock (sendQueue) {
+            wasStarted = closeStarted;
             closeStarted = true;
+        }
+        if (!wasStarted) {
 
             cancelSendSource.Cancel();
             cancelSendSource.Dispose();

@@ -25,6 +25,9 @@ public class SVGRenderer : MonoBehaviour {
 
         this.spriteRenderer.sprite = this.LoadSvg(svg);
         Vector3 dim = this.spriteRenderer.bounds.size;
+        if (renderTexture != null) {
+            Destroy(renderTexture);  // the previous render's texture
+        }
         renderTexture = new RenderTexture(width, (int)(dim.y * width / dim.x), 24, RenderTextureFormat.ARGB32);
 
         svgCamera.targetTexture = renderTexture;

@@ -47,7 +47,7 @@ public static class Utils {
             } else {
                 // Only the status and payload callback is moved to the main thread; errorCallback
                 // runs on a worker thread.
-                string contentType = t.Result.Content.Headers.ContentType.ToString();
+                string contentType = t.Result.Content.Headers.ContentType?.ToString() ?? "";
                 byte[] responseArray = await t.Result.Content.ReadAsByteArrayAsync();
                 UpdateSyncer.AddSingleUpdate(() => {
                     responseCallback(url, (uint)t.Result.StatusCode, contentType, responseArray);
@@ -60,6 +60,11 @@ public static class Utils {
 
     public static void SaveFile(string url, string filename, System.Action callback) {
         Utils.Fetch(url, (string t, uint status, string contentType, byte[] data) => {
+            // An error status, as in ImageStim, is a failure: nothing is written or called back.
+            if (status > 250) {
+                UnityEngine.Debug.Log("Fetch error");
+                return;
+            }
             File.WriteAllBytes(filename, data);
             callback();
         }, (string v) => { UnityEngine.Debug.Log("Fetch error"); });

@@ -36,6 +36,9 @@ public class VideoStim : BaseMediaStim<VideoConfig>
         // Turned off straight away so the texture is created once per load.
         videoPlayer.sendFrameReadyEvents = false;
 
+        // The texture of the previous load is replaced, so it is destroyed.
+        if (videoPlayer.targetTexture != null)
+            Destroy(videoPlayer.targetTexture);
         RenderTexture tex = new RenderTexture((int)videoPlayer.width, (int)videoPlayer.height, 24, RenderTextureFormat.ARGB32);
         videoPlayer.targetTexture = tex;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using StandIn;
 using UnityEngine;
@@ -65,7 +66,16 @@ public class JobTests
         app.Send("RUN");
         int mark = Log.Mark;
         AppFixture.Until(() => Regex.IsMatch(Log.Since(mark), @"STATUS 0\.0*[1-9]"));
+
+        // Another CONTROL_CONNECTED stops the interval it replaces.
+        object first = Private(ConfigApp.remoteControl, "statusInterval");
+        app.Send("CONTROL_CONNECTED");
+        Assert.NotSame(first, Private(ConfigApp.remoteControl, "statusInterval"));
+        Assert.False((bool)Private(first, "running"));
     }
+
+    private static object Private(object owner, string field) =>
+        owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
     [Fact]
     public void FlashesEachFrequencyForStimTimeWithRestsBetweenThenFinishes()
@@ -185,6 +195,12 @@ public class JobTests
         using FileStream file = File.OpenRead("stream-1.jpg");
         StbImageSharp.ImageInfo? frame = StbImageSharp.ImageInfo.FromStream(file);
         Assert.Equal(new[] { 400, 225 }, new[] { frame.Value.Width, frame.Value.Height });
+
+        // When only the control socket drops, the reconnection closes the old stream socket.
+        WS stream = (WS)Private(ConfigApp.remoteControl, "wsStream");
+        ConfigApp.remoteControl.Close();
+        AppFixture.Until(() => Private(ConfigApp.remoteControl, "wsStream") != stream);
+        AppFixture.Until(() => !stream.IsConnected(), seconds: 2);
     }
 
     [Fact]
@@ -256,5 +272,11 @@ public class JobTests
         Utils.SaveFile("http://" + app.Address + "/served.txt", "saved.txt",
             () => called = File.ReadAllText("saved.txt") == "body");
         AppFixture.Until(() => called);
+
+        int mark = Log.Mark;
+        Utils.SaveFile("http://" + app.Address + "/missing.txt", "missing.txt", () => called = false);
+        AppFixture.Until(() => Log.Since(mark).Contains("Fetch error"));
+        Assert.True(called);
+        Assert.False(File.Exists("missing.txt"));
     }
 }

@@ -19,6 +19,9 @@ namespace UnityEngine
         public string name;
 
         public static void DontDestroyOnLoad(Object target) => ((GameObject)target).kept = true;
+
+        /// <summary>Only textures are destroyed here: their pixels are dropped.</summary>
+        public static void Destroy(Object obj) => ((Texture)obj).pixels = null;
     }
 
     public sealed class GameObject : Object

@@ -200,6 +200,7 @@ public class ControlServer
                     Console.WriteLine($"App #{id}: STATUS {BinaryPrimitives.ReadSingleBigEndian(buffer.AsSpan(1)):F3}");
                 }
             }
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
         }
         catch (WebSocketException) { }
         Console.WriteLine($"App #{id}: disconnected");
@@ -230,6 +231,7 @@ public class ControlServer
                     count = 0;
                 }
             }
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
         }
         catch (WebSocketException) { }
     }
