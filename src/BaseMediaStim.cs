@@ -27,7 +27,7 @@ public abstract class BaseMediaStim<T> : AbstractScene<T> where T : BaseMediaSti
     /// Indexed by WaveShape; each maps a 0..1 triangle value to a 0..1 weight.
     /// </summary>
     private static Func<float, float>[] waveMappers = new Func<float, float>[] {
-        (float v) => (float)(v > 0.5 ? 1 : 0),
+        (float v) => v > 0.5 ? 1 : 0,
         (float v) => v,
         (float v) => (float)Math.Cos(v * Math.PI) / 2.0f + 0.5f,
         (float v) => { float tmp = (float)Math.Sin(v * Math.PI) / 2.0f; return v < 0.5f ? 1 - tmp : tmp; },

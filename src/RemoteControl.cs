@@ -277,7 +277,7 @@ public class WSBrowser : WS {
     [AOT.MonoPInvokeCallback(typeof(RecvCallbackType))]
     private static void recvCallback(IntPtr obj, IntPtr msgPtr, int size) {
         byte[] msg = new byte[size];
-        System.Runtime.InteropServices.Marshal.Copy(msgPtr, msg, 0, size);
+        Marshal.Copy(msgPtr, msg, 0, size);
         (GCHandle.FromIntPtr(obj).Target as WSBrowser).recvQueue.Enqueue(msg);
     }
 

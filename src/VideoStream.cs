@@ -79,7 +79,7 @@ public class VideoStream : MonoBehaviour {
             this.sender = sender;
             // Period in ms, e.g. framerate 30 gives 33; framerate 0 makes an infinite period that
             // overflows when cast to uint.
-            interval = Utils.Interval((uint)(1000.0 / (double)framerate), this.SendCallback);
+            interval = Utils.Interval((uint)(1000.0 / framerate), this.SendCallback);
         }
 
         public void Destroy() {
