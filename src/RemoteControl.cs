@@ -338,7 +338,7 @@ public class WS_CS : WS {
         ws.ConnectAsync(new Uri(addr), CancellationToken.None).ContinueWith(Connected);
     }
 
-    // called from another another thread
+    // called from another thread
     private void Connected(Task t) {
         if (t.IsFaulted) {
             Debug.LogException(t.Exception);

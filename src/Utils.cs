@@ -59,7 +59,7 @@ public static class Utils {
     }
 
     public static void SaveFile(string url, string filename, System.Action callback) {
-        Utils.Fetch(url, (string t, uint status, string contentType, byte[] data) => {
+        Utils.Fetch(url, (string _, uint status, string contentType, byte[] data) => {
             // An error status, as in ImageStim, is a failure: nothing is written or called back.
             if (status > 250) {
                 UnityEngine.Debug.Log("Fetch error");
@@ -67,7 +67,7 @@ public static class Utils {
             }
             File.WriteAllBytes(filename, data);
             callback();
-        }, (string v) => { UnityEngine.Debug.Log("Fetch error"); });
+        }, (string _) => { UnityEngine.Debug.Log("Fetch error"); });
     }
 
     // returns string of JSON containing server stuff or null
