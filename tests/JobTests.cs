@@ -11,7 +11,7 @@ using UnityEngine.SpatialTracking;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 2 to 12, one test each, through example's scenes and the server stand-in.</summary>
+/// <summary>What the app does, one test each, through example's scenes and the server stand-in.</summary>
 [Collection("app")]
 public class JobTests
 {

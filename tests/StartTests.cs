@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Xunit;
 
-/// <summary>Job 1, run as a user runs it: the server stand-in and example/ as processes.</summary>
+/// <summary>Registering and reconnecting, run as a user runs it: the server stand-in and example/ as processes.</summary>
 public class StartTests
 {
     [Fact]
